@@ -1,7 +1,6 @@
 using Agvs;
 using Microsoft.Data.Sqlite;
 using Pms.BussinessLibrary;
-using Pms.Common;
 using Pms.Common.SystemConfig;
 using Pms.Common.TaskDBInterface;
 using PmsCoreDB;
